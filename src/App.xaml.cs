@@ -1,0 +1,5 @@
+namespace VoidLauncher;
+
+public partial class App : System.Windows.Application
+{
+}
