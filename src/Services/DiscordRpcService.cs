@@ -20,7 +20,7 @@ internal sealed class DiscordRpcService : IDisposable
 
     public void Start()
     {
-        var id = ClientId;
+        var id = AppConfig.DiscordClientId;
         // A live client for the same id is reused rather than reconnected. A disposed client is
         // replaced.
         if (_client is not null && _clientId == id && !_client.IsDisposed)
@@ -62,7 +62,6 @@ internal sealed class DiscordRpcService : IDisposable
 
         var presence = new RichPresence
         {
-            Name = "GarnoNor",
             Type = ActivityType.Playing,
             StatusDisplay = StatusDisplayType.Name,
             Assets = new Assets
