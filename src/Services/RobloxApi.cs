@@ -26,6 +26,13 @@ internal static class RobloxApi
     private static readonly Dictionary<long, string> UserCache = [];
     private static readonly Dictionary<long, string> HeadshotCache = [];
 
+    // GARNONOR_ROBLOX_API (for example http://127.0.0.1:5080) sends every lookup to that server
+    // instead, keeping path and query; unset, the URLs are used as written.
+    private static string Endpoint(string url) =>
+        Environment.GetEnvironmentVariable("GARNONOR_ROBLOX_API") is { Length: > 0 } server
+            ? server.TrimEnd('/') + new Uri(url).PathAndQuery
+            : url;
+
     private static HttpClient CreateClient()
     {
         var client = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
@@ -44,7 +51,7 @@ internal static class RobloxApi
 
         try
         {
-            using var response = await Http.GetAsync($"https://users.roblox.com/v1/users/{userId}", token);
+            using var response = await Http.GetAsync(Endpoint($"https://users.roblox.com/v1/users/{userId}"), token);
             response.EnsureSuccessStatusCode();
 
             await using var stream = await response.Content.ReadAsStreamAsync(token);
@@ -90,7 +97,7 @@ internal static class RobloxApi
         try
         {
             using var response = await Http.GetAsync(
-                $"https://games.roblox.com/v1/games?universeIds={universeId}",
+                Endpoint($"https://games.roblox.com/v1/games?universeIds={universeId}"),
                 token);
             response.EnsureSuccessStatusCode();
 
@@ -112,7 +119,7 @@ internal static class RobloxApi
         try
         {
             using var response = await Http.GetAsync(
-                $"https://thumbnails.roblox.com/v1/games/icons?universeIds={universeId}&returnPolicy=PlaceHolder&size=512x512&format=Png&isCircular=false",
+                Endpoint($"https://thumbnails.roblox.com/v1/games/icons?universeIds={universeId}&returnPolicy=PlaceHolder&size=512x512&format=Png&isCircular=false"),
                 token);
             response.EnsureSuccessStatusCode();
 
@@ -150,7 +157,7 @@ internal static class RobloxApi
         try
         {
             using var response = await Http.GetAsync(
-                $"https://thumbnails.roblox.com/v1/users/avatar-headshot?userIds={userId}&size=420x420&format=Png&isCircular=false",
+                Endpoint($"https://thumbnails.roblox.com/v1/users/avatar-headshot?userIds={userId}&size=420x420&format=Png&isCircular=false"),
                 token);
             response.EnsureSuccessStatusCode();
 
