@@ -89,26 +89,25 @@ internal static class Optimizer
     {
         var removedFiles = 0;
 
-        foreach (var version in RobloxLocator.VersionFolders())
+        // The same files ApplyFlags writes: the root file, even with no version folder, and each
+        // version folder's.
+        var rootPath = Path.Combine(RobloxLocator.ClientSettingsRoot, "ClientAppSettings.json");
+        foreach (var path in RobloxLocator.VersionFolders()
+                     .Select(version => Path.Combine(version, "ClientSettings", "ClientAppSettings.json"))
+                     .Prepend(rootPath))
         {
-            var versionPath = Path.Combine(version, "ClientSettings", "ClientAppSettings.json");
-            var rootPath = Path.Combine(RobloxLocator.ClientSettingsRoot, "ClientAppSettings.json");
-
-            foreach (var path in new[] { versionPath, rootPath })
+            try
             {
-                try
-                {
-                    // Only existing files count towards the removed total.
-                    if (!File.Exists(path))
-                        continue;
+                // Only existing files count towards the removed total.
+                if (!File.Exists(path))
+                    continue;
 
-                    StripFlags(path);
-                    removedFiles++;
-                }
-                catch
-                {
-                    // Ignore missing folders.
-                }
+                StripFlags(path);
+                removedFiles++;
+            }
+            catch
+            {
+                // Ignore missing folders.
             }
         }
 
