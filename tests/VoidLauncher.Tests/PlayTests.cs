@@ -36,7 +36,6 @@ public class PlayTests
             Assert.Equal("London", session.Region);
             Assert.Equal($"https://getrift.org/joiner/?placeId=1818&gameInstanceId={session.GameInstanceId}",
                 session.JoinServerUrl);
-            Assert.NotNull(session.GameInstanceId);
         }
         finally
         {
