@@ -10,7 +10,7 @@ public class DiscordRpcServiceTests
     public void Presence_reaches_the_Discord_client_stand_in()
     {
         using var home = new TempHome("XDG_RUNTIME_DIR");
-        using var discord = new Stub("discord_ipc.py", ("XDG_RUNTIME_DIR", home.Root));
+        using var discord = new Stub("discord_ipc.py");
         discord.Next();
         using var rpc = new DiscordRpcService();
         // Sends nothing before Start: the first activity the client gets is the game below.

@@ -7,42 +7,41 @@ using Xunit;
 
 namespace VoidLauncher.Tests;
 
-/// <summary>Points the given environment variables at one new temporary folder until disposed.</summary>
+/// <summary>Points an environment variable at a new temporary folder until disposed.</summary>
 internal sealed class TempHome : IDisposable
 {
-    private readonly Dictionary<string, string?> _saved = [];
+    private readonly string _variable;
+    private readonly string? _saved;
 
     public string Root { get; } = Directory.CreateTempSubdirectory("garnonor-test-").FullName;
 
-    public TempHome(params string[] variables)
+    public TempHome(string variable)
     {
-        foreach (var name in variables)
-        {
-            _saved[name] = Environment.GetEnvironmentVariable(name);
-            Environment.SetEnvironmentVariable(name, Root);
-        }
+        _variable = variable;
+        _saved = Environment.GetEnvironmentVariable(variable);
+        Environment.SetEnvironmentVariable(variable, Root);
     }
 
     public void Dispose()
     {
-        foreach (var (name, value) in _saved)
-            Environment.SetEnvironmentVariable(name, value);
+        Environment.SetEnvironmentVariable(_variable, _saved);
         Directory.Delete(Root, true);
     }
 }
 
-/// <summary>A stand-in from stubs/ run with python3; its printed lines are kept in Lines.</summary>
+/// <summary>
+/// A stand-in from stubs/ run with python3 in this process's environment; its printed lines are kept
+/// in Lines.
+/// </summary>
 internal sealed class Stub : IDisposable
 {
     private readonly Process _process;
 
     public BlockingCollection<string> Lines { get; } = [];
 
-    public Stub(string script, params (string Name, string Value)[] environment)
+    public Stub(string script)
     {
         var info = new ProcessStartInfo("python3", Path.Combine(StubsFolder, script)) { RedirectStandardOutput = true };
-        foreach (var (name, value) in environment)
-            info.Environment[name] = value;
         _process = Process.Start(info)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) Lines.Add(e.Data); };
         _process.BeginOutputReadLine();
