@@ -119,12 +119,18 @@ internal sealed class DiscordRpcService : IDisposable
 
     public void Stop()
     {
-        // ClearPresence or Dispose can throw if Discord exited first. The state below is reset
-        // either way.
+        // ClearPresence or Dispose can throw if Discord exited first. Dispose runs even when
+        // ClearPresence throws, and the state below is reset either way.
         try
         {
-            _client?.ClearPresence();
-            _client?.Dispose();
+            try
+            {
+                _client?.ClearPresence();
+            }
+            finally
+            {
+                _client?.Dispose();
+            }
         }
         catch
         {

@@ -58,6 +58,7 @@ internal sealed class LogWatcher : IDisposable
     private readonly object _gate = new();
     private string? _currentFile;
     private long _offset;
+    private string? _pendingDisconnect;
 
     public event Action<SessionState>? Changed;
 
@@ -116,6 +117,10 @@ internal sealed class LogWatcher : IDisposable
                 bool changed = false;
                 while ((line = reader.ReadLine()) is not null)
                     changed |= ApplyLine(line);
+
+                // A disconnect read while the client was still running is tried again on each Pump.
+                if (_pendingDisconnect is not null)
+                    changed |= ApplyLine(_pendingDisconnect);
 
                 // The reader consumed to end of stream, so the next Pump starts at bytes not yet
                 // read.
@@ -176,9 +181,14 @@ internal sealed class LogWatcher : IDisposable
         }
 
         // A disconnect line alone is not enough; the session ends only once the client process has
-        // exited. PlaceId, UserId, Username and HeadshotUrl are kept.
-        if (DisconnectRegex.IsMatch(line) && Session.InGame && !RobloxLocator.IsPlayerRunning())
+        // exited, so until then the line is kept for Pump to try again. PlaceId, UserId, Username
+        // and HeadshotUrl are kept.
+        if (DisconnectRegex.IsMatch(line) && Session.InGame)
         {
+            _pendingDisconnect = RobloxLocator.IsPlayerRunning() ? line : null;
+            if (_pendingDisconnect is not null)
+                return false;
+
             Session.InGame = false;
             Session.GameName = null;
             Session.ServerIp = null;

@@ -103,6 +103,7 @@ internal static class RobloxLocator
     {
         foreach (var process in Process.GetProcessesByName("RobloxPlayerBeta"))
         {
+            using var _ = process;
             try
             {
                 // Raising another process's priority can be denied. Failures are skipped per

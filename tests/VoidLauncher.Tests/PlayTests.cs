@@ -23,7 +23,7 @@ public class PlayTests
         Install("version-a", DateTime.UtcNow.AddDays(-1));
 
         using var watcher = new LogWatcher();
-        Environment.SetEnvironmentVariable("ROBLOX_STUB_SECONDS", "5");
+        Environment.SetEnvironmentVariable("ROBLOX_STUB_SECONDS", "2");
         using var player = RobloxLocator.LaunchPlayer()!;
         Environment.SetEnvironmentVariable("ROBLOX_STUB_SECONDS", null);
         try
@@ -36,6 +36,10 @@ public class PlayTests
             Assert.Equal("London", session.Region);
             Assert.Equal($"https://getrift.org/joiner/?placeId=1818&gameInstanceId={session.GameInstanceId}",
                 session.JoinServerUrl);
+
+            // The disconnect line comes a second before the player exits; the session ends after that.
+            Stub.WaitFor(() => { watcher.Pump(); return !session.InGame; });
+            Assert.True(player.HasExited);
         }
         finally
         {
