@@ -53,7 +53,8 @@ public partial class MainWindow : Window
     private void Tick()
     {
         _watcher?.Pump();
-        if (_config.HighPriority && RobloxLocator.IsPlayerRunning())
+        // BoostPriority touches only running players, so it does nothing while none runs.
+        if (_config.HighPriority)
             RobloxLocator.BoostPriority();
         UpdatePresence();
     }
