@@ -88,7 +88,7 @@ internal sealed class LogWatcher : IDisposable
         {
             var info = new DirectoryInfo(RobloxLocator.LogsFolder)
                 .GetFiles("*Player*_last.log")
-                .Where(f => !f.Name.Contains("CrashHandler", System.StringComparison.OrdinalIgnoreCase))
+                .Where(f => !f.Name.Contains("CrashHandler", StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(f => f.LastWriteTimeUtc)
                 .FirstOrDefault();
 
@@ -152,7 +152,7 @@ internal sealed class LogWatcher : IDisposable
             if (Session.PlaceId != place)
             {
                 Session.GameInstanceId = null;
-                Session.StartedAt = System.DateTime.UtcNow;
+                Session.StartedAt = DateTime.UtcNow;
             }
 
             Session.InGame = true;
@@ -160,7 +160,7 @@ internal sealed class LogWatcher : IDisposable
             Session.UniverseId = long.Parse(join.Groups["universe"].Value);
             Session.UserId = long.Parse(join.Groups["user"].Value);
             // Covers rejoining the same place after a disconnect cleared StartedAt.
-            Session.StartedAt ??= System.DateTime.UtcNow;
+            Session.StartedAt ??= DateTime.UtcNow;
             _ = TryApplyJob(line);
             return true;
         }

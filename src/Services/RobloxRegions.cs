@@ -155,7 +155,7 @@ namespace VoidLauncher.Services
         {
             try
             {
-                using var ping = new System.Net.NetworkInformation.Ping();
+                using var ping = new Ping();
                 // This waits at most 1200 ms for a reply.
                 var reply = await ping.SendPingAsync(host, 1200);
                 if (reply.Status == IPStatus.Success)
