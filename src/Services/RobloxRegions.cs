@@ -180,7 +180,6 @@ namespace VoidLauncher.Services
                 // The timer stops once headers arrive, so any status code counts as reachable and
                 // the body is never read.
                 using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-                _ = response.StatusCode;
                 return (int)Math.Max(1, started.ElapsedMilliseconds);
             }
             catch
