@@ -46,9 +46,9 @@ public sealed class AppConfig
             // Prefers the new folder and falls back to the older one only when no file exists
             // there; Save always writes to the new folder, so the legacy file stops being read
             // after the first save.
-            var current = File.Exists(FilePath) ? FilePath : Path.Combine(LegacyDirectoryPath, "config.json");
-            if (File.Exists(current))
-                return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(current), JsonOptions) ?? new AppConfig();
+            var path = File.Exists(FilePath) ? FilePath : Path.Combine(LegacyDirectoryPath, "config.json");
+            if (File.Exists(path))
+                return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(path), JsonOptions) ?? new AppConfig();
         }
         catch
         {

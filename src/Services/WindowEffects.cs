@@ -44,8 +44,8 @@ namespace VoidLauncher.Services
             var round = 2; // DWMWCP_ROUND
             DwmSetWindowAttribute(hwnd, DwmwaWindowCornerPreference, ref round, sizeof(int));
 
-            var mica = 3; // DWMSBT_TRANSIENTWINDOW
-            DwmSetWindowAttribute(hwnd, DwmwaSystemBackdropType, ref mica, sizeof(int));
+            var backdrop = 3; // DWMSBT_TRANSIENTWINDOW
+            DwmSetWindowAttribute(hwnd, DwmwaSystemBackdropType, ref backdrop, sizeof(int));
 
             // COLORREF(0x00BBGGRR): white border and text, black caption.
             int border = 0x00FFFFFF;
