@@ -37,9 +37,10 @@ public class PlayTests
             Assert.Equal($"https://getrift.org/joiner/?placeId=1818&gameInstanceId={session.GameInstanceId}",
                 session.JoinServerUrl);
 
-            // The disconnect line comes a second before the player exits; the session ends after that.
+            // The disconnect line comes a second before the player exits; the session ends after that
+            // (the exited player may take a moment to be reaped, far less than that second).
             Stub.WaitFor(() => { watcher.Pump(); return !session.InGame; });
-            Assert.True(player.HasExited);
+            Assert.True(player.WaitForExit(500));
         }
         finally
         {
